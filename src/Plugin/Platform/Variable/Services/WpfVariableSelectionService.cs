@@ -93,7 +93,7 @@ namespace Plugin.Platform.Variable.Services
                 var definition = _variableService.GetDef(snapshot.Path);
                 if (definition is null
                     || (allowedTypes is not null && !allowedTypes.Contains(definition.Type))
-                    || (!includeReadOnly && definition.Access == VarAccess.Read))
+                    || (!includeReadOnly && definition.Access == VarAccess.ReadOnly))
                 {
                     continue;
                 }
@@ -115,7 +115,7 @@ namespace Plugin.Platform.Variable.Services
                     TypeId = typeId,
                     TypeDisplayName = typeDisplayName,
                     AccessDisplayName = ResolveAccessDisplayName(definition.Access),
-                    IsReadOnly = definition.Access == VarAccess.Read,
+                    IsReadOnly = definition.Access == VarAccess.ReadOnly,
                     Unit = definition.Unit,
                     ValueText = snapshot.Value?.ToString() ?? string.Empty
                 };
@@ -141,7 +141,7 @@ namespace Plugin.Platform.Variable.Services
         }
 
         private static string ResolveAccessDisplayName(VarAccess access)
-            => access == VarAccess.Read
+            => access == VarAccess.ReadOnly
                 ? Loc.T("VarEditor.Picker.AccessReadOnly", "只读")
                 : Loc.T("VarEditor.Picker.AccessReadWrite", "读写");
 

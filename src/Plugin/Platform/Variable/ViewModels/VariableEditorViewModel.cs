@@ -11,8 +11,6 @@ using BRAVANIA.Variable.Models;
 using Plugin.Platform.Variable.Services;
 using Plugin.Platform.Variable.Views;
 using BRAVANIA.Core.Abstractions;
-using BRAVANIA.Foundation.Contracts;
-using BRAVANIA.Plugin.SDK.Messaging;
 using Prism.Dialogs;
 using BRAVANIA.UI.Foundation.Dialogs;
 using BRAVANIA.UI.Foundation.Localization;

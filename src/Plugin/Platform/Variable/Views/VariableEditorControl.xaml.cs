@@ -15,7 +15,6 @@ using BRAVANIA.Variable.Abstractions;
 using BRAVANIA.Variable.Events;
 using BRAVANIA.Variable.Models;
 using Syncfusion.UI.Xaml.TreeGrid;
-using Syncfusion.UI.Xaml.Grid;
 using CommunityToolkit.Mvvm.ComponentModel;
 using System.Windows.Threading;
 
