@@ -41,6 +41,13 @@ namespace Plugin.Platform.Variable.ViewModels
         public ObservableCollection<VariableViewModel> Variables { get; } = new();
         public ObservableCollection<VariableTreeNode> VariableTree { get; } = new();
 
+        /// <summary>类型筛选选项：全部类型与每个变量类型，Id 即 TypeFilter 的取值。</summary>
+        public IReadOnlyList<SelectionFilterOption> TypeFilterOptions { get; } =
+        [
+            new(AllTypeFilterValue, Loc.T("VarEditor.TypeFilterAll", "全部类型")),
+            .. Enum.GetNames<VarType>().Select(name => new SelectionFilterOption(name, name))
+        ];
+
         /// <summary>初始化ViewModel的依赖与命令。</summary>
         public VariableEditorViewModel(ILogService logger, IVariableService variableService, IDialogService? dialogService = null)
         {
