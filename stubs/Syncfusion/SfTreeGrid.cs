@@ -1,23 +1,62 @@
 // Stand-in for Syncfusion's tree grid (Syncfusion.UI.Xaml.TreeGrid): the properties, columns,
-// events and method the plug-in's views use. It draws no grid.
+// events and method the plug-in's views use. It hands the drawing on to WPF's own DataGrid, which
+// shows every node of the tree as a row, depth first, with all nodes expanded.
 using System.Collections;
 using System.Collections.ObjectModel;
+using System.Collections.Specialized;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Data;
 using System.Windows.Markup;
 
 [assembly: XmlnsDefinition("http://schemas.syncfusion.com/wpf", "Syncfusion.UI.Xaml.TreeGrid")]
 
 namespace Syncfusion.UI.Xaml.TreeGrid;
 
-public class SfTreeGrid : Control
+public class SfTreeGrid : ContentControl
 {
     public static readonly DependencyProperty ItemsSourceProperty =
-        DependencyProperty.Register(nameof(ItemsSource), typeof(IEnumerable), typeof(SfTreeGrid));
+        DependencyProperty.Register(nameof(ItemsSource), typeof(IEnumerable), typeof(SfTreeGrid),
+            new PropertyMetadata(null, (d, _) => ((SfTreeGrid)d).ExpandAllNodes()));
 
     public static readonly DependencyProperty SelectedItemProperty =
         DependencyProperty.Register(nameof(SelectedItem), typeof(object), typeof(SfTreeGrid),
-            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault));
+            new FrameworkPropertyMetadata(null, FrameworkPropertyMetadataOptions.BindsTwoWayByDefault,
+                (d, _) => ((SfTreeGrid)d).ShowSelection()));
+
+    private readonly DataGrid _grid = new()
+    {
+        AutoGenerateColumns = false,
+        CanUserAddRows = false,
+        CanUserDeleteRows = false,
+        IsReadOnly = true,
+        SelectionMode = DataGridSelectionMode.Single,
+    };
+
+    private List<object> _rows = new();
+
+    /// <summary>Set while the grid's own selection is being changed from here, so it isn't sent back.</summary>
+    private bool _syncingSelection;
+
+    public SfTreeGrid()
+    {
+        Content = _grid;
+        Columns.CollectionChanged += OnColumnsChanged;
+        _grid.SelectionChanged += (_, _) =>
+        {
+            if (!_syncingSelection)
+                SetCurrentValue(SelectedItemProperty, _grid.SelectedItem);
+        };
+        _grid.BeginningEdit += OnBeginningEdit;
+        // The edit box takes the record's text once, so live updates of the record don't
+        // overwrite what is being typed.
+        _grid.PreparingCellForEdit += (_, e) =>
+        {
+            if (e.EditingElement is TextBox box)
+                box.SetBinding(TextBox.TextProperty, new Binding(ColumnOf(e.Column).MappingName) { Mode = BindingMode.OneTime });
+        };
+        _grid.CellEditEnding += OnCellEditEnding;
+    }
 
     public IEnumerable? ItemsSource
     {
@@ -31,7 +70,11 @@ public class SfTreeGrid : Control
         set => SetValue(SelectedItemProperty, value);
     }
 
-    public bool AllowEditing { get; set; }
+    public bool AllowEditing
+    {
+        get => !_grid.IsReadOnly;
+        set => _grid.IsReadOnly = !value;
+    }
 
     /// <summary>The property of each record that holds its child records.</summary>
     public string ChildPropertyName { get; set; } = string.Empty;
@@ -42,9 +85,80 @@ public class SfTreeGrid : Control
 
     public event EventHandler<TreeGridCurrentCellValueChangedEventArgs>? CurrentCellValueChanged;
 
-    /// <summary>Nodes aren't drawn, so there is nothing to expand.</summary>
+    /// <summary>
+    /// Reads the rows again from ItemsSource. Nodes added or removed later show only after the
+    /// next call, or after ItemsSource is set again.
+    /// </summary>
     public void ExpandAllNodes()
     {
+        _rows = new List<object>();
+        foreach (var record in ItemsSource ?? Array.Empty<object>())
+            AddRow(record);
+
+        _syncingSelection = true;
+        _grid.ItemsSource = _rows;
+        _syncingSelection = false;
+        ShowSelection();
+    }
+
+    private void AddRow(object record)
+    {
+        _rows.Add(record);
+        if (record.GetType().GetProperty(ChildPropertyName)?.GetValue(record) is IEnumerable children)
+        {
+            foreach (var child in children)
+                AddRow(child);
+        }
+    }
+
+    /// <summary>
+    /// A selected record that isn't among the rows yet, such as a node of a tree that is still being
+    /// rebuilt, is shown once the rows are read again.
+    /// </summary>
+    private void ShowSelection()
+    {
+        _syncingSelection = true;
+        _grid.SelectedItem = SelectedItem is not null && _rows.Contains(SelectedItem) ? SelectedItem : null;
+        _syncingSelection = false;
+    }
+
+    private void OnColumnsChanged(object? sender, NotifyCollectionChangedEventArgs e)
+    {
+        _grid.Columns.Clear();
+        foreach (var column in Columns)
+        {
+            // One-way, so get-only properties show without a binding error; a committed edit is
+            // written to the record in OnCellEditEnding.
+            _grid.Columns.Add(new DataGridTextColumn
+            {
+                Header = column.HeaderText,
+                Binding = new Binding(column.MappingName) { Mode = BindingMode.OneWay },
+            });
+        }
+    }
+
+    private TreeGridColumn ColumnOf(DataGridColumn column) => Columns[_grid.Columns.IndexOf(column)];
+
+    private void OnBeginningEdit(object? sender, DataGridBeginningEditEventArgs e)
+    {
+        var args = new TreeGridCurrentCellBeginEditEventArgs { Column = ColumnOf(e.Column) };
+        CurrentCellBeginEdit?.Invoke(this, args);
+        e.Cancel = args.Cancel;
+    }
+
+    private void OnCellEditEnding(object? sender, DataGridCellEditEndingEventArgs e)
+    {
+        if (e.EditAction != DataGridEditAction.Commit || e.EditingElement is not TextBox box)
+            return;
+
+        var column = ColumnOf(e.Column);
+        var record = e.Row.Item;
+        var property = record.GetType().GetProperty(column.MappingName);
+        if (property is not { CanWrite: true } || Equals(property.GetValue(record), box.Text))
+            return;
+
+        property.SetValue(record, box.Text);
+        CurrentCellValueChanged?.Invoke(this, new TreeGridCurrentCellValueChangedEventArgs { Column = column, Record = record });
     }
 }
 
