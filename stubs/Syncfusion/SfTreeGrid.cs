@@ -35,6 +35,9 @@ public class SfTreeGrid : ContentControl
 
     private List<object> _rows = new();
 
+    /// <summary>The type of the records the columns were last bound for.</summary>
+    private Type? _recordType;
+
     /// <summary>Set while the grid's own selection is being changed from here, so it isn't sent back.</summary>
     private bool _syncingSelection;
 
@@ -95,6 +98,13 @@ public class SfTreeGrid : ContentControl
         foreach (var record in ItemsSource ?? Array.Empty<object>())
             AddRow(record);
 
+        var recordType = _rows.FirstOrDefault()?.GetType();
+        if (recordType != _recordType)
+        {
+            _recordType = recordType;
+            BindColumns();
+        }
+
         _syncingSelection = true;
         _grid.ItemsSource = _rows;
         _syncingSelection = false;
@@ -122,18 +132,20 @@ public class SfTreeGrid : ContentControl
         _syncingSelection = false;
     }
 
-    private void OnColumnsChanged(object? sender, NotifyCollectionChangedEventArgs e)
+    private void OnColumnsChanged(object? sender, NotifyCollectionChangedEventArgs e) => BindColumns();
+
+    private void BindColumns()
     {
         _grid.Columns.Clear();
         foreach (var column in Columns)
         {
-            // One-way, so get-only properties show without a binding error; a committed edit is
+            // A property with no public setter is bound one-way, so it shows without a binding error
+            // and its column stays read-only; DataGrid edits only the others. A committed edit is
             // written to the record in OnCellEditEnding.
-            _grid.Columns.Add(new DataGridTextColumn
-            {
-                Header = column.HeaderText,
-                Binding = new Binding(column.MappingName) { Mode = BindingMode.OneWay },
-            });
+            var binding = new Binding(column.MappingName);
+            if (_recordType?.GetProperty(column.MappingName)?.GetSetMethod() is null)
+                binding.Mode = BindingMode.OneWay;
+            _grid.Columns.Add(new DataGridTextColumn { Header = column.HeaderText, Binding = binding });
         }
     }
 
