@@ -32,13 +32,13 @@ public class VariableStoreStructureTests
     public void RemoveByPrefix_keeps_System_variables_unless_asked()
     {
         var (store, sets) = Store(new VariableDef { Path = "p/a" }, new VariableDef { Path = "p/sys", Kind = VariableKind.System },
-            new VariableDef { Path = "q/a" });
+            new VariableDef { Path = "q/a" }, new VariableDef { Path = "pq/a" });
 
-        store.RemoveByPrefix("p/");
-        Assert.Equal(["p/sys", "q/a"], store.GetAll().Select(s => s.Path));
+        store.RemoveByPrefix("p");
+        Assert.Equal(["p/sys", "pq/a", "q/a"], store.GetAll().Select(s => s.Path));
         store.RemoveByPrefix("p/", includeSystem: true);
 
-        Assert.Equal(["q/a"], store.GetAll().Select(s => s.Path));
+        Assert.Equal(["pq/a", "q/a"], store.GetAll().Select(s => s.Path));
         Assert.Equal(["p/a", "p/sys"], sets.SelectMany(s => s.Changes).Select(c => c.Path));
     }
 

@@ -42,6 +42,17 @@ public class VariableStoreWriteTests
     }
 
     [Fact]
+    public void A_new_quality_with_the_same_value_is_Applied()
+    {
+        var store = StoreWith(new VariableDef { Path = "n", Type = VarType.Double, DefaultValue = 1.0, Deadband = 0.5 });
+
+        Assert.Equal(WriteVerdict.Applied, store.Set("n", 1.0, Origin).Verdict);
+        Assert.Equal(VarQuality.Good, store.Get("n")!.Value.Quality);
+        Assert.Equal(WriteVerdict.Applied, store.SetRaw("n", 1.0, VarQuality.Uncertain, Origin).Verdict);
+        Assert.Equal(VarQuality.Uncertain, store.Get("n")!.Value.Quality);
+    }
+
+    [Fact]
     public void ReadOnly_blocks_Set_but_not_SetRaw()
     {
         var store = StoreWith(new VariableDef { Path = "r", Type = VarType.Int, Access = VarAccess.ReadOnly });

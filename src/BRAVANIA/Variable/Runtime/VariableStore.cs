@@ -162,15 +162,18 @@ public sealed class VariableStore : IVariableService, IVariableDiagnostics
                 // The deadband compares the scaled value with the current value and drops changes
                 // strictly smaller than Deadband. With Deadband 0.5 and current 10.0, a write of
                 // 10.4 is suppressed and 10.5 is applied. The check is skipped when Deadband is 0
-                // or negative, or when either side is not numeric.
-                if (def.Deadband > 0 && IsNumeric(def.Type) && TryToDouble(currentSnapshot.Value, out var oldD) &&
+                // or negative, when the quality changes, or when either side is not numeric.
+                if (def.Deadband > 0 && currentSnapshot.Quality == quality && IsNumeric(def.Type) &&
+                    TryToDouble(currentSnapshot.Value, out var oldD) &&
                     TryToDouble(stored, out var newD) && Math.Abs(newD - oldD) < def.Deadband)
                     return Trace(slot, origin, stored, WriteVerdict.SuppressedDeadband, currentSnapshot.Version);
             }
 
             // Numeric values are compared as doubles, so an int 5 and a double 5.0 count as equal
-            // and produce NoChange. The version and timestamp then stay as they are.
-            if (ValuesEqual(def.Type, currentSnapshot.Value, stored))
+            // and produce NoChange when the quality is unchanged too. The version and timestamp
+            // then stay as they are.
+            if (currentSnapshot.Quality == (isRaw ? quality : VarQuality.Good) &&
+                ValuesEqual(def.Type, currentSnapshot.Value, stored))
                 return Trace(slot, origin, stored, WriteVerdict.NoChange, currentSnapshot.Version);
 
             // The Setter sees the inverse-scaled device value, not the stored engineering value.
@@ -536,11 +539,15 @@ public sealed class VariableStore : IVariableService, IVariableDiagnostics
             return;
         }
 
+        // The prefix is matched on whole segments, so removing "Dev" takes "Dev" and "Dev/x" but
+        // not the sibling "Dev2/x".
+        var prefix = NormalizePrefix(pathPrefix);
         List<VariableStructureChange> changes = [];
         lock (_defLock)
         {
             var victims = _slots.Values.Where(s =>
-                s.Def.Path.StartsWith(pathPrefix, StringComparison.OrdinalIgnoreCase) &&
+                (s.Def.Path.Equals(prefix, StringComparison.OrdinalIgnoreCase) ||
+                 s.Def.Path.StartsWith(prefix + "/", StringComparison.OrdinalIgnoreCase)) &&
                 (includeSystem || s.Def.Kind != VariableKind.System)).ToList();
             foreach (var slot in victims)
             {
@@ -1065,7 +1072,17 @@ public sealed class VariableStore : IVariableService, IVariableDiagnostics
             return null;
         }
 
-        return _prefixOwners.TryGetValue(segments[0], out var owner) ? owner : null;
+        // A prefix may hold several segments, so every leading part of the path is looked up,
+        // longest first.
+        for (var count = segments.Length; count > 0; count--)
+        {
+            if (_prefixOwners.TryGetValue(string.Join('/', segments, 0, count), out var owner))
+            {
+                return owner;
+            }
+        }
+
+        return null;
     }
 
     private static void EnsureId(VariableDef definition)
@@ -1357,9 +1374,13 @@ public sealed class VariableStore : IVariableService, IVariableDiagnostics
 
             lock (_gate)
             {
-                // Each variable keeps only its last edge between flushes, keyed
-                // case-insensitively.
-                _pending[edge.Path] = edge;
+                // Each variable keeps only its newest edge between flushes, keyed
+                // case-insensitively. Edges are published outside the slot gate, so two writers
+                // can publish out of order; the version decides which edge is newer.
+                if (!_pending.TryGetValue(edge.Path, out var held) || held.Version < edge.Version)
+                {
+                    _pending[edge.Path] = edge;
+                }
             }
         }
 
