@@ -32,6 +32,7 @@ public sealed class VariableEditDialogViewModel : System.ComponentModel.INotifyP
     private string _typeCategoryId;
     private VariableType _type;
     private PathVariableSource _source;
+    private VariableAccess _access;
 
     public VariableEditDialogViewModel(VariableDef variable, IVariableEditor editor,
         IDialogService? dialogService = null, IVariableTypeRegistry? variableTypeRegistry = null)
@@ -173,7 +174,20 @@ public sealed class VariableEditDialogViewModel : System.ComponentModel.INotifyP
     public bool IsAnalogSource => _source is PathVariableSource.AnalogInput or PathVariableSource.AnalogOutput;
 
     public bool CanEditCurrentValue => Access != VariableAccess.ReadOnly;
-    public VariableAccess Access { get; set; }
+    public VariableAccess Access
+    {
+        get => _access;
+        set
+        {
+            if (_access == value)
+                return;
+
+            _access = value;
+            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(Access)));
+            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(CanEditCurrentValue)));
+        }
+    }
+
     public string DefaultValue { get; set; }
     public string Remarks { get; set; }
     public string Formula { get; set; }

@@ -388,6 +388,7 @@ namespace Plugin.Platform.Variable.ViewModels
             }
             catch (Exception ex)
             {
+                _logger?.Error("添加变量失败: " + ex.Message);
                 if (_dialogService is not null)
                     await _dialogService.ShowErrorAsync(FormatText("VarEditor.AddFailedFormat", "添加变量失败: {0}", ex.Message), Loc.T("VarEditor.ErrorTitle", "错误"));
             }
@@ -516,25 +517,29 @@ namespace Plugin.Platform.Variable.ViewModels
         }
 
         /// <summary>
-        /// Renumbers every listed variable to its position 0..n-1 and saves at once, so reordering
-        /// is persisted without pressing Save. Variables hidden by the current filter are not
-        /// renumbered.
+        /// Renumbers every variable to its position 0..n-1 and saves at once, so reordering is
+        /// persisted without pressing Save. Variables hidden by the current filter keep their
+        /// places: the listed ones, in list order, fill the places that listed ones held.
         /// </summary>
         private void ApplyVariableOrder()
         {
             if (_variableEditor is null)
                 return;
 
-            for (int i = 0; i < Variables.Count; i++)
+            var listed = new Queue<VariableViewModel>(Variables);
+            var paths = _variableService.GetAll()
+                .Select(s => _vmByPath.ContainsKey(s.Path) ? listed.Dequeue().Path : s.Path)
+                .ToList();
+            for (int i = 0; i < paths.Count; i++)
             {
-                var vm = Variables[i];
-                var def = _variableEditor.GetDef(vm.Path);
+                var def = _variableEditor.GetDef(paths[i]);
                 if (def is null)
                     continue;
 
                 def.Order = i;
                 _variableEditor.Register(def);
-                vm.Order = i;
+                if (_vmByPath.TryGetValue(paths[i], out var vm))
+                    vm.Order = i;
             }
 
             _variableEditor.Save();
