@@ -1359,6 +1359,7 @@ public sealed class VariableStore : IVariableService, IVariableDiagnostics
         private readonly object _gate = new();
         private readonly Dictionary<string, VariableEdge> _pending =
             new(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, long> _recordedVersions = new(StringComparer.OrdinalIgnoreCase);
 
         private volatile bool _disposed;
 
@@ -1374,13 +1375,17 @@ public sealed class VariableStore : IVariableService, IVariableDiagnostics
 
             lock (_gate)
             {
-                // Each variable keeps only its newest edge between flushes, keyed
+                // Each variable keeps only its last edge between flushes, keyed
                 // case-insensitively. Edges are published outside the slot gate, so two writers
-                // can publish out of order; the version decides which edge is newer.
-                if (!_pending.TryGetValue(edge.Path, out var held) || held.Version < edge.Version)
+                // can publish out of order; an edge no newer than one already recorded, even in
+                // an earlier flush, is dropped.
+                if (_recordedVersions.TryGetValue(edge.Path, out var recorded) && recorded >= edge.Version)
                 {
-                    _pending[edge.Path] = edge;
+                    return;
                 }
+
+                _recordedVersions[edge.Path] = edge.Version;
+                _pending[edge.Path] = edge;
             }
         }
 
