@@ -13,16 +13,14 @@ using BRAVANIA.Variable.Models;
 using BRAVANIA.Variable.Services;
 using Plugin.Platform.Variable.Views;
 
+using System.ComponentModel;
 using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
-using VariableType = BRAVANIA.Variable.Models.VarType;
-using PathVariableSource = BRAVANIA.Variable.Models.VarSource;
-using VariableAccess = BRAVANIA.Variable.Models.VarAccess;
 
 namespace Plugin.Platform.Variable.ViewModels;
 
-public sealed class VariableEditDialogViewModel : System.ComponentModel.INotifyPropertyChanged
+public sealed class VariableEditDialogViewModel : INotifyPropertyChanged
 {
     private readonly IVariableEditor? _editor;
     private readonly VariableDef _variable;
@@ -30,9 +28,9 @@ public sealed class VariableEditDialogViewModel : System.ComponentModel.INotifyP
     private readonly IDialogService? _dialogService;
     private readonly IVariableTypeRegistry _registry;
     private string _typeCategoryId;
-    private VariableType _type;
-    private PathVariableSource _source;
-    private VariableAccess _access;
+    private VarType _type;
+    private VarSource _source;
+    private VarAccess _access;
 
     public VariableEditDialogViewModel(VariableDef variable, IVariableEditor editor,
         IDialogService? dialogService = null, IVariableTypeRegistry? variableTypeRegistry = null)
@@ -50,8 +48,7 @@ public sealed class VariableEditDialogViewModel : System.ComponentModel.INotifyP
         // shows may differ from variable.Type.
         var selection = _registry.NormalizeSelection(null, _registry.FromVarType(variable.Type));
         _typeCategoryId = selection.CategoryId;
-        var variableTypeId = selection.VariableTypeId;
-        _type = _registry.ToVarType(variableTypeId);
+        _type = _registry.ToVarType(selection.VariableTypeId);
         DefaultValue = VariableValueFormatter.Format(variable.Type, variable.DefaultValue);
         _source = variable.Source;
         Access = variable.Access;
@@ -74,8 +71,8 @@ public sealed class VariableEditDialogViewModel : System.ComponentModel.INotifyP
             : string.Empty;
         TypeCategories = _registry.GetCategories();
         RefreshTypeOptionsInCategory();
-        SourceOptions = Enum.GetValues(typeof(PathVariableSource)).Cast<PathVariableSource>().ToArray();
-        AccessOptions = Enum.GetValues(typeof(VariableAccess)).Cast<VariableAccess>().ToArray();
+        SourceOptions = Enum.GetValues<VarSource>();
+        AccessOptions = Enum.GetValues<VarAccess>();
 
         SaveCommand = new AsyncRelayCommand(SaveAsync);
         CancelCommand = new BRAVANIA.UI.Foundation.Mvvm.RelayCommand(_ => Cancel());
@@ -99,20 +96,20 @@ public sealed class VariableEditDialogViewModel : System.ComponentModel.INotifyP
             }
 
             _typeCategoryId = value;
-            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(TypeCategoryId)));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(TypeCategoryId)));
             RefreshTypeOptionsInCategory();
             // When the new category lacks the current type, the first option is picked, so the
             // category and the type stay consistent.
             if (_typeOptionsInCategory.Length > 0 && !_typeOptionsInCategory.Any(i => i.VarType == Type))
             {
-                Type = _typeOptionsInCategory[0].VarType ?? VariableType.String;
+                Type = _typeOptionsInCategory[0].VarType ?? VarType.String;
             }
         }
     }
     private VariableTypeListItem[] _typeOptionsInCategory = Array.Empty<VariableTypeListItem>();
     public VariableTypeListItem[] TypeOptionsInCategory => _typeOptionsInCategory;
 
-    public VariableType Type
+    public VarType Type
     {
         get => _type;
         set
@@ -123,14 +120,14 @@ public sealed class VariableEditDialogViewModel : System.ComponentModel.INotifyP
             }
 
             _type = value;
-            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(Type)));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Type)));
             // Changing the type moves the category along with it; _typeCategoryId is set directly
             // so the category setter does not reset the type.
             var category = _registry.ResolveCategoryId(_registry.FromVarType(value));
             if (!string.Equals(_typeCategoryId, category, StringComparison.OrdinalIgnoreCase))
             {
                 _typeCategoryId = category;
-                PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(TypeCategoryId)));
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(TypeCategoryId)));
                 RefreshTypeOptionsInCategory();
             }
         }
@@ -141,10 +138,10 @@ public sealed class VariableEditDialogViewModel : System.ComponentModel.INotifyP
         _typeOptionsInCategory = _registry.GetTypeItemsByCategory(TypeCategoryId)
             .Where(i => i.VarType is not null)
             .ToArray();
-        PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(TypeOptionsInCategory)));
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(TypeOptionsInCategory)));
     }
 
-    public PathVariableSource Source
+    public VarSource Source
     {
         get => _source;
         set
@@ -153,28 +150,28 @@ public sealed class VariableEditDialogViewModel : System.ComponentModel.INotifyP
                 return;
 
             _source = value;
-            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(Source)));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Source)));
             // The derived source flags do not raise change events themselves, so each one is
             // notified here.
-            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(IsFormulaSource)));
-            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(IsAnalogInputSource)));
-            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(IsIoSource)));
-            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(IsAnalogSource)));
-            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(ShowFormulaGuide)));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsFormulaSource)));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsAnalogInputSource)));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsIoSource)));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsAnalogSource)));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ShowFormulaGuide)));
         }
     }
 
     public bool ShowFormulaGuide => IsAnalogSource || IsFormulaSource;
-    public bool IsFormulaSource => _source == PathVariableSource.Formula;
+    public bool IsFormulaSource => _source == VarSource.Formula;
 
-    public bool IsAnalogInputSource => _source == PathVariableSource.AnalogInput;
+    public bool IsAnalogInputSource => _source == VarSource.AnalogInput;
 
-    public bool IsIoSource => _source is PathVariableSource.BitInput or PathVariableSource.BitOutput or PathVariableSource.AnalogInput or PathVariableSource.AnalogOutput;
+    public bool IsIoSource => _source is VarSource.BitInput or VarSource.BitOutput or VarSource.AnalogInput or VarSource.AnalogOutput;
 
-    public bool IsAnalogSource => _source is PathVariableSource.AnalogInput or PathVariableSource.AnalogOutput;
+    public bool IsAnalogSource => _source is VarSource.AnalogInput or VarSource.AnalogOutput;
 
-    public bool CanEditCurrentValue => Access != VariableAccess.ReadOnly;
-    public VariableAccess Access
+    public bool CanEditCurrentValue => Access != VarAccess.ReadOnly;
+    public VarAccess Access
     {
         get => _access;
         set
@@ -183,8 +180,8 @@ public sealed class VariableEditDialogViewModel : System.ComponentModel.INotifyP
                 return;
 
             _access = value;
-            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(Access)));
-            PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(CanEditCurrentValue)));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Access)));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(CanEditCurrentValue)));
         }
     }
 
@@ -201,10 +198,10 @@ public sealed class VariableEditDialogViewModel : System.ComponentModel.INotifyP
     public string Quality { get; }
     public string Timestamp { get; }
 
-    public PathVariableSource[] SourceOptions { get; }
-    public VariableAccess[] AccessOptions { get; }
+    public VarSource[] SourceOptions { get; }
+    public VarAccess[] AccessOptions { get; }
 
-    public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+    public event PropertyChangedEventHandler? PropertyChanged;
 
     private async Task SaveAsync()
     {
@@ -247,10 +244,10 @@ public sealed class VariableEditDialogViewModel : System.ComponentModel.INotifyP
         // ignored for them.
         var (type, access) = Source switch
         {
-            PathVariableSource.BitInput => (VariableType.Bool, VariableAccess.ReadOnly),
-            PathVariableSource.BitOutput => (VariableType.Bool, VariableAccess.ReadWrite),
-            PathVariableSource.AnalogInput => (VariableType.Double, VariableAccess.ReadOnly),
-            PathVariableSource.AnalogOutput => (VariableType.Double, VariableAccess.ReadWrite),
+            VarSource.BitInput => (VarType.Bool, VarAccess.ReadOnly),
+            VarSource.BitOutput => (VarType.Bool, VarAccess.ReadWrite),
+            VarSource.AnalogInput => (VarType.Double, VarAccess.ReadOnly),
+            VarSource.AnalogOutput => (VarType.Double, VarAccess.ReadWrite),
             _ => (Type, Access)
         };
 
@@ -292,7 +289,7 @@ public sealed class VariableEditDialogViewModel : System.ComponentModel.INotifyP
         // then persists it, and the dialog closes only after all of this runs.
         _editor.Register(updated);
         // Read-only variables have no current value written, even when the user edited the field.
-        if (access != VariableAccess.ReadOnly)
+        if (access != VarAccess.ReadOnly)
         {
             _editor.Set(updated.Path, convertedValue, new WriteOrigin("UI:变量管理器"));
         }
