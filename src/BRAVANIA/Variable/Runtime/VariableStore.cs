@@ -464,7 +464,7 @@ public sealed class VariableStore : IVariableService, IVariableDiagnostics
         // The default value is reconverted to the possibly new Type and is never carried over from
         // the old definition.
         updated.DefaultValue = incoming.DefaultValue is not null
-            ? VariableValueConverter.ConvertValue(incoming.Type, (object)incoming.DefaultValue)
+            ? VariableValueConverter.ConvertValue(incoming.Type, incoming.DefaultValue)
             : VariableValueConverter.GetDefaultValue(incoming.Type);
         // The display index has to be updated under the old key before Def is replaced. Otherwise
         // the stale display path would keep pointing at this slot.
@@ -488,7 +488,7 @@ public sealed class VariableStore : IVariableService, IVariableDiagnostics
     private Slot CreateSlot(VariableDef definition, bool transient)
     {
         var defaultValue = definition.DefaultValue is not null
-            ? VariableValueConverter.ConvertValue(definition.Type, (object)definition.DefaultValue)
+            ? VariableValueConverter.ConvertValue(definition.Type, definition.DefaultValue)
             : VariableValueConverter.GetDefaultValue(definition.Type);
         // New slots start as Uninitialized with the converted default value, and take a store
         // version so later writes compare above it.
@@ -1275,7 +1275,7 @@ public sealed class VariableStore : IVariableService, IVariableDiagnostics
     /// <summary>订阅匹配规则：末尾为 / 时为前缀匹配，否则精确匹配（大小写不敏感）。</summary>
     private abstract class SubscriptionBase(string match)
     {
-        protected readonly string Match_ = match;
+        protected readonly string _match = match;
 
         public bool Matches(string path)
         {
@@ -1285,14 +1285,14 @@ public sealed class VariableStore : IVariableService, IVariableDiagnostics
             }
 
             // An empty match, from a blank subscription path, matches every variable.
-            if (Match_.Length == 0)
+            if (_match.Length == 0)
             {
                 return true;
             }
 
-            return Match_.EndsWith("/", StringComparison.Ordinal)
-                ? path.StartsWith(Match_, StringComparison.OrdinalIgnoreCase)
-                : string.Equals(path, Match_, StringComparison.OrdinalIgnoreCase);
+            return _match.EndsWith("/", StringComparison.Ordinal)
+                ? path.StartsWith(_match, StringComparison.OrdinalIgnoreCase)
+                : string.Equals(path, _match, StringComparison.OrdinalIgnoreCase);
         }
     }
 
@@ -1338,7 +1338,7 @@ public sealed class VariableStore : IVariableService, IVariableDiagnostics
 
         public SubscriptionStats Stats()
         {
-            return new SubscriptionStats(Match_, _queue.Count, Interlocked.Read(ref _overflow));
+            return new SubscriptionStats(_match, _queue.Count, Interlocked.Read(ref _overflow));
         }
 
         public void Dispose()
