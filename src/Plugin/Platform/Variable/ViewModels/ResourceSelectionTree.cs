@@ -1,7 +1,9 @@
 using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Text;
+using BRAVANIA.Core.Resources;
 using BRAVANIA.UI.Foundation.Localization;
+using Plugin.Platform.Variable.Services;
 
 namespace Plugin.Platform.Variable.ViewModels;
 
@@ -11,7 +13,7 @@ namespace Plugin.Platform.Variable.ViewModels;
 /// </summary>
 public sealed class ResourceSelectionNode
 {
-    private ResourceSelectionNode(string name, string path, BRAVANIA.Core.Resources.ResourceSelectionItem? item)
+    private ResourceSelectionNode(string name, string path, ResourceSelectionItem? item)
     {
         Name = name;
         Path = path;
@@ -21,7 +23,7 @@ public sealed class ResourceSelectionNode
     public static ResourceSelectionNode CreateGroup(string name, string path)
         => new(name, path, null);
 
-    public static ResourceSelectionNode CreateItem(BRAVANIA.Core.Resources.ResourceSelectionItem item, string? leafName = null)
+    public static ResourceSelectionNode CreateItem(ResourceSelectionItem item, string? leafName = null)
     {
         var displayName = string.IsNullOrWhiteSpace(leafName) ? item.DisplayName : leafName;
         // Missing items keep their path but get a localized suffix and cannot be selected.
@@ -30,7 +32,7 @@ public sealed class ResourceSelectionNode
     }
 
     public ObservableCollection<ResourceSelectionNode> Children { get; } = new();
-    public BRAVANIA.Core.Resources.ResourceSelectionItem? Item { get; }
+    public ResourceSelectionItem? Item { get; }
     public bool IsGroup => Item is null;
     /// <summary>
     /// Groups and missing items are both unselectable, so only present resources can be picked.
@@ -46,7 +48,7 @@ public sealed class ResourceSelectionNode
 
 internal static class ResourceSelectionTreeBuilder
 {
-    public static IReadOnlyList<ResourceSelectionNode> Build(IEnumerable<BRAVANIA.Core.Resources.ResourceSelectionItem> items)
+    public static IReadOnlyList<ResourceSelectionNode> Build(IEnumerable<ResourceSelectionItem> items)
     {
         var roots = new List<ResourceSelectionNode>();
         // Sources are grouped case-insensitively, so "PLC" and "plc" become one root node.
@@ -64,7 +66,7 @@ internal static class ResourceSelectionTreeBuilder
         return roots;
     }
 
-    private static void AddSourceItems(ResourceSelectionNode sourceNode, IEnumerable<BRAVANIA.Core.Resources.ResourceSelectionItem> items)
+    private static void AddSourceItems(ResourceSelectionNode sourceNode, IEnumerable<ResourceSelectionItem> items)
     {
         // Group nodes are keyed by their full slash-joined path, case-insensitively, so items
         // sharing a prefix reuse the same node.
@@ -80,7 +82,7 @@ internal static class ResourceSelectionTreeBuilder
             var groupPath = string.Empty;
             // Readable segments, when resolved, give group labels and the leaf label; otherwise
             // raw path segments and the item's display name are used.
-            var hasReadableSegments = Plugin.Platform.Variable.Services.VariableTreeDisplayNames.TryResolve(
+            var hasReadableSegments = VariableTreeDisplayNames.TryResolve(
                 item.Path,
                 item.DisplayName,
                 out var readableSegments);
@@ -137,7 +139,7 @@ internal static class ResourceSelectionTreeBuilder
     /// Uses the first non-blank source display name in the group and falls back to the source id;
     /// the group is never empty, so First() succeeds.
     /// </summary>
-    private static string ResolveSourceDisplayName(IEnumerable<BRAVANIA.Core.Resources.ResourceSelectionItem> items)
+    private static string ResolveSourceDisplayName(IEnumerable<ResourceSelectionItem> items)
         => items.Select(item => item.SourceDisplayName).FirstOrDefault(value => !string.IsNullOrWhiteSpace(value))
             ?? items.First().SourceId;
 

@@ -72,10 +72,10 @@ namespace Plugin.Platform.Variable.ViewModels
 
         }
 
-        /// <summary>请求添加变量时触发，由View显示InputDialog。</summary>
+        /// <summary>请求添加变量时触发，由View显示AddVariableDialog。</summary>
         public event EventHandler? AddRequested;
 
-        /// <summary>请求编辑变量时触发，由View显示CreateVariableDialog。</summary>
+        /// <summary>请求编辑变量时触发，由View显示VariableEditDialog。</summary>
         public event EventHandler<VariableDef>? EditRequested;
 
         /// <summary>添加变量命令。</summary>
@@ -204,8 +204,7 @@ namespace Plugin.Platform.Variable.ViewModels
 
             try
             {
-                var list = _variableService.GetAll();
-                foreach (var snapshot in list)
+                foreach (var snapshot in _variableService.GetAll())
                 {
                     var v = _variableService.GetDef(snapshot.Path);
                     if (v is null) continue;
@@ -363,7 +362,7 @@ namespace Plugin.Platform.Variable.ViewModels
         private static bool CanEditVariable(VariableViewModel? vm) => vm is not null && !vm.IsSystem;
 
         /// <summary>View显示添加对话框后回调，创建变量并注册。</summary>
-        public async System.Threading.Tasks.Task CompleteAddAsync(string name, VarType varType)
+        public async Task CompleteAddAsync(string name, VarType varType)
         {
             try
             {
@@ -395,7 +394,7 @@ namespace Plugin.Platform.Variable.ViewModels
         }
 
         /// <summary>确认后删除变量。</summary>
-        private async System.Threading.Tasks.Task DeleteVariableAsync(VariableViewModel? vm)
+        private async Task DeleteVariableAsync(VariableViewModel? vm)
         {
             if (vm is null)
                 return;
@@ -421,7 +420,7 @@ namespace Plugin.Platform.Variable.ViewModels
         }
 
         /// <summary>请求编辑变量，触发EditRequested事件让View显示对话框。</summary>
-        private async System.Threading.Tasks.Task RequestEditAsync(VariableViewModel? vm)
+        private async Task RequestEditAsync(VariableViewModel? vm)
         {
             vm ??= SelectedVariable;
             if (vm is null || _variableService is null) return;
@@ -445,7 +444,7 @@ namespace Plugin.Platform.Variable.ViewModels
         }
 
         /// <summary>保存变量配置，更新全局持久化存储。</summary>
-        private async System.Threading.Tasks.Task SaveAsync()
+        private async Task SaveAsync()
         {
             try
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using BRAVANIA.UI.Foundation.Mvvm;
+using BRAVANIA.Variable.Models;
 
 namespace Plugin.Platform.Variable.ViewModels;
 
@@ -69,7 +70,7 @@ public sealed class VariableTreeNode : ObservableObject
     /// </summary>
     public bool IsPersistent => Variable is not null && !Variable.IsSystem;
     public string Group => Variable is not null
-        ? BRAVANIA.Variable.Models.VariablePath.ExtractGroupPath(Variable.Path) ?? string.Empty
+        ? VariablePath.ExtractGroupPath(Variable.Path) ?? string.Empty
         : string.Empty;
     public string Description => Variable?.Description ?? string.Empty;
     /// <summary>

@@ -291,7 +291,7 @@ public partial class VariableEditorControl : ThemedUserControl
         // With no event aggregator, the field stays null and no structure updates are received.
         _structureSubscription ??= _eventBus?
             .GetEvent<PubSubEvent<VariableStructureChangedEvent>>()
-            .Subscribe(changeSet => OnStructureChanged(changeSet.ChangeSet));
+            .Subscribe(changedEvent => OnStructureChanged(changedEvent.ChangeSet));
     }
 
     private IDisposable? CreateRuntimeSubscription()
